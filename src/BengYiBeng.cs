@@ -88,7 +88,7 @@ namespace BengYiBeng
                 string d = Environment.GetEnvironmentVariable("BENG_SHOT");
                 if (string.IsNullOrEmpty(d)) { demoDone = true; return; }
                 try { System.IO.Directory.CreateDirectory(d); } catch (Exception) { }
-                shotDir = d.TrimEnd('\\') + "\\";
+                shotDir = d.TrimEnd('\\', '/') + System.IO.Path.DirectorySeparatorChar;
             }
             double now = demoClock.Elapsed.TotalSeconds;
             if (demoLast == 0) demoLast = now;
@@ -194,7 +194,7 @@ namespace BengYiBeng
 
         void OnWheelEvt(object sender, MouseEventArgs e)
         {
-            game.ScrollAgreement(e.Delta * 0.7);
+            game.ScrollAgreement(-e.Delta * 0.7);
         }
 
         void OnKeyDownEvt(object sender, KeyEventArgs e)

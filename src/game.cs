@@ -1586,7 +1586,7 @@ namespace BengYiBeng
             if (OverlayState == Overlay.Declined || OverlayState == Overlay.ExitBlocked)
             {
                 if (Hit(rDecBack, p)) { OverlayState = Overlay.Agreement; agScroll = 0; return true; }
-                if (Hit(rDecExit, p)) { OverlayState = Overlay.None; return true; }
+                if (Hit(rDecExit, p)) { OverlayState = OverlayState == Overlay.Declined ? Overlay.ExitBlocked : Overlay.None; return true; }
                 return true;
             }
             if (state == GameState.Splash)
