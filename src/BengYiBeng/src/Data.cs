@@ -36,15 +36,14 @@ namespace BengYiBeng
             l = Clamp(l, 0, 100) / 100;
             double q = l < 0.5 ? l * (1 + s) : l + s - l * s;
             double p = 2 * l - q;
-            return Color.FromArgb(HueByte(p, q, h + 1 / 3.0), HueByte(p, q, h), HueByte(p, q, h - 1 / 3.0));
-        }
-
-        private static int HueByte(double p, double q, double t)
-        {
-            if (t < 0) t += 1;
-            if (t > 1) t -= 1;
-            double v = t < 1 / 6.0 ? p + (q - p) * 6 * t : t < 0.5 ? q : t < 2 / 3.0 ? p + (q - p) * (2 / 3.0 - t) * 6 : p;
-            return (int)Math.Round(v * 255);
+            int Channel(double t)
+            {
+                if (t < 0) t += 1;
+                if (t > 1) t -= 1;
+                double v = t < 1 / 6.0 ? p + (q - p) * 6 * t : t < 0.5 ? q : t < 2 / 3.0 ? p + (q - p) * (2 / 3.0 - t) * 6 : p;
+                return (int)Math.Round(v * 255);
+            }
+            return Color.FromArgb(Channel(h + 1 / 3.0), Channel(h), Channel(h - 1 / 3.0));
         }
 
         // 普通方块的色相、饱和度、亮度取负值：使用当前场景的配色（见 Game.PushBox）
