@@ -1183,7 +1183,7 @@ namespace BengYiBeng
             double S = K * 1.55;
             if (state == GameState.Falling && fall != null)
             {
-                DrawShadow(g, fall.Ground, fall.Ground, S, 0.9);
+                DrawShadow(g, fall.X, fall.Ground, S, 0.9);
                 double a = Data.Clamp(1 - (fall.T - 0.35) / 0.8, 0, 1);
                 DrawCharacter(g, fall.X, fall.Y, S, 0, fall.Rot, a);
             }

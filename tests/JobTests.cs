@@ -187,6 +187,26 @@ namespace BengYiBeng.Tests
                 T.Hop(g, T.HoldFor(g.GapDistance() - next.Size / 2 - 0.05));
                 Assert.Equal(GameState.Falling, g.State);
                 Assert.Equal(0, g.Combo);
+                // Once the figure has dropped below it, the shadow is all that a frame loses when the ground is moved away: it lies where the figure left the ground.
+                FallState fall = (FallState)T.Get(g, "fall");
+                double ground = fall.Ground;
+                Assert.True(T.Until(g, () => fall.Y > ground + g.K * 2, 1));
+                T.Set(g, "shake", 0.0);
+                T.Set(g, "sceneShift", 0.0);
+                using (Bitmap with = T.Frame(g))
+                {
+                    fall.Ground = -1e4;
+                    using (Bitmap without = T.Frame(g))
+                    {
+                        Rectangle r = Rectangle.Empty;
+                        for (int y = 0; y < with.Height; y++)
+                            for (int x = 0; x < with.Width; x++)
+                                if (with.GetPixel(x, y) != without.GetPixel(x, y)) r = r.IsEmpty ? new Rectangle(x, y, 1, 1) : Rectangle.Union(r, new Rectangle(x, y, 1, 1));
+                        Assert.InRange(r.X + r.Width / 2.0, fall.X - 2, fall.X + 2);
+                        Assert.InRange(r.Y + r.Height / 2.0, ground - 2, ground + 2);
+                    }
+                    fall.Ground = ground;
+                }
                 Assert.True(T.Until(g, () => g.State == GameState.Over, 2.5));
             }
         }

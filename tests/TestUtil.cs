@@ -40,11 +40,14 @@ namespace BengYiBeng.Tests
             return new PointF(r.X + r.Width / 2, r.Y + r.Height / 2);
         }
 
-        public static void Draw(Game g)
+        public static Bitmap Frame(Game g)
         {
-            using (Bitmap bmp = new Bitmap((int)g.W, (int)g.H))
+            Bitmap bmp = new Bitmap((int)g.W, (int)g.H);
             using (Graphics gr = Graphics.FromImage(bmp)) g.Draw(gr);
+            return bmp;
         }
+
+        public static void Draw(Game g) { Frame(g).Dispose(); }
 
         public static void Click(Game g, string rect) { Draw(g); g.OnPress(At(g, rect)); g.OnRelease(); }
 
