@@ -220,18 +220,18 @@ namespace BengYiBeng
 
         private static double DistanceForPower(double p)
         {
-            return 0.35 + p * 2.25;   // 0.35 ~ 2.60（格）
+            return Cfg.MinJump + p * (Cfg.MaxJump - Cfg.MinJump);   // 0.35 ~ 2.60（格）
         }
 
         public double PerfectHoldMs()
         {
-            return Data.Clamp((GapDistance() - 0.35) / 2.25, 0, 1) * 900;
+            return Data.Clamp((GapDistance() - Cfg.MinJump) / (Cfg.MaxJump - Cfg.MinJump), 0, 1) * Cfg.MaxChargeMs;
         }
 
         // ---------- 场景主题 ----------
         internal ThemeInfo CurrentTheme()
         {
-            double track = Math.Max(0.0, themeScore) / 25;
+            double track = Math.Max(0.0, themeScore) / Cfg.ThemeStep;
             int i0 = (int)Math.Floor(track);
             double f = Data.Clamp((track - i0 - 0.7) / 0.3, 0, 1);
             int n = Data.Themes.Length;
@@ -357,7 +357,7 @@ namespace BengYiBeng
         {
             if (state != GameState.Charging) return;
             audio.ChargeStop();
-            DoJump(Data.Clamp(chargeMs / 900.0, 0, 1));
+            DoJump(Data.Clamp(chargeMs / Cfg.MaxChargeMs, 0, 1));
         }
 
         private void DoJump(double p)
@@ -418,7 +418,7 @@ namespace BengYiBeng
             }
             else if (Math.Abs(delta) < half - 0.005)
             {
-                double tol = Math.Max(0.035, b.Size * 0.17);
+                double tol = Math.Max(0.035, b.Size * Cfg.PerfectRatio);
                 bool perfect = Math.Abs(delta) <= tol;
                 BoxKind bk = Data.Kinds[b.Kind];
                 int before = score;
@@ -476,13 +476,13 @@ namespace BengYiBeng
                 scorePop = 1;
                 flash = Math.Min(0.5, flash + (perfect ? 0.34 : 0.08));
                 Puff(jump.Ex, jump.Ey, perfect ? 14 : 8, b.Hue);
-                int themeIndex = score / 25;
-                if (themeIndex > before / 25)
+                int themeIndex = score / Cfg.ThemeStep;
+                if (themeIndex > before / Cfg.ThemeStep)
                 {
                     ShowBanner("进入 · " + Data.Themes[themeIndex % Data.Themes.Length].Name, "新场景解锁");
                     audio.Milestone();
                 }
-                else if (score / 10 > before / 10)
+                else if (score / Cfg.Milestone > before / Cfg.Milestone)
                 {
                     ShowBanner(score + " 分", score >= best ? "正在刷新纪录" : ("最高 " + Math.Max(best, score)));
                     audio.Milestone();
@@ -665,7 +665,7 @@ namespace BengYiBeng
             if (state == GameState.Charging)
             {
                 chargeMs += dt * 1000;
-                power = Data.Clamp(chargeMs / 900.0, 0, 1);
+                power = Data.Clamp(chargeMs / Cfg.MaxChargeMs, 0, 1);
                 audio.ChargeSet(power);
                 Box c = CurBox();
                 if (c != null)
@@ -702,7 +702,7 @@ namespace BengYiBeng
             if (state == GameState.Falling && fall != null)
             {
                 fall.T += dt;
-                fall.Vy += 1650 * dt;
+                fall.Vy += Cfg.Gravity * dt;
                 fall.X += fall.Vx * dt;
                 fall.Y += fall.Vy * dt;
                 fall.Rot += fall.Vrot * dt;
@@ -893,7 +893,7 @@ namespace BengYiBeng
             double S = b.Size;
             double sq = b.Sq;
             double pop = 1 + b.Pop;
-            double hh0 = 1.15 * Kz;
+            double hh0 = Cfg.ColHeight * Kz;
             double hh = hh0 * (1 - .42 * sq);
             return new BoxGeo
             {
@@ -1176,11 +1176,11 @@ namespace BengYiBeng
                 double life = Data.Clamp(tr.Life / tr.MaxLife, 0, 1) * 0.3;
                 double w = K * .14;
                 double hh = K * .26;
-                double cy = p.Y - K * 1.55 * .45;
+                double cy = p.Y - K * Cfg.CharHeight * .45;
                 g.FillEllipse(Br(Data.Alpha(Data.C("#dce6ff"), life)), (float)(p.X - w), (float)(cy - hh), (float)(w * 2), (float)(hh * 2));
             }
 
-            double S = K * 1.55;
+            double S = K * Cfg.CharHeight;
             if (state == GameState.Falling && fall != null)
             {
                 DrawShadow(g, fall.X, fall.Ground, S, 0.9);
@@ -1744,7 +1744,7 @@ namespace BengYiBeng
                     new PointF((float)(cx), (float)(s + rb)), new PointF((float)(cx - box), (float)(s))
                 };
                 Polygon(g, Br(Data.C("#ffd98a")), Top);
-                DrawCharacter(g, cx, s, box * 1.55, 0, 0, 1);
+                DrawCharacter(g, cx, s, box * Cfg.CharHeight, 0, 0, 1);
             }
             FillText(g, "蹦一蹦", F(46 * u, true), Data.C("#fffdf5"), W / 2, titleY, sfCenter, true);
             using (GraphicsPath cp = new GraphicsPath())
