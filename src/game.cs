@@ -115,8 +115,8 @@ namespace BengYiBeng
         private RectangleF rAboutClose;
         private RectangleF rDecBack;
         private RectangleF rDecExit;
-        private RectangleF rSponBtn1;
-        private RectangleF rSponBtn2;
+        private RectangleF rSponsorButton;
+        private RectangleF rNoSponsorButton;
         private RectangleF rSpClose;
 
         // ---------- 开屏 ----------
@@ -1432,14 +1432,14 @@ namespace BengYiBeng
             List<double> hs = new List<double>();
             List<Font> fs = new List<Font>();
             List<Color> cs = new List<Color>();
-            double lineHeight = 0;
+            double agreementHeight = 0;
 
             AddPara(g, lines, hs, fs, cs, "蹦一蹦 用户协议", 16, true, Data.C("#ffe08a"), 0, agrW);
             AddPara(g, lines, hs, fs, cs, "版本 1.1.0　更新日期 2026-09-16", 11, false, Color.FromArgb(140, 196, 208, 240), 7 * u, agrW);
             for (int i = 0; i < AppInfo.UserAgreement.Length; i++)
                 AddPara(g, lines, hs, fs, cs, (i + 1) + ". " + AppInfo.UserAgreement[i], 12.5, false, Color.FromArgb(235, 228, 234, 255), (i == 0 ? 13 : 8) * u, agrW);
-            for (int i = 0; i < hs.Count; i++) lineHeight += hs[i];
-            agDisclaimerOffset = lineHeight;
+            for (int i = 0; i < hs.Count; i++) agreementHeight += hs[i];
+            agDisclaimerOffset = agreementHeight;
             AddPara(g, lines, hs, fs, cs, "免责协议", 16, true, Data.C("#ff9f9f"), 21 * u, agrW);
             for (int i = 0; i < AppInfo.Disclaimer.Length; i++)
                 AddPara(g, lines, hs, fs, cs, (i + 1) + ". " + AppInfo.Disclaimer[i], 12.5, false, Color.FromArgb(235, 228, 234, 255), (i == 0 ? 13 : 8) * u, agrW);
@@ -1479,11 +1479,11 @@ namespace BengYiBeng
             if (needCheck)
             {
                 double csz = 16 * u;
-                double cyy = y + h - 132 * u + 10 * u;
-                rAgCheck = new RectangleF((float)(x + pad - 6 * u), (float)(cyy - 8 * u), (float)(w - pad * 2 + 12 * u), (float)(csz + 16 * u));
+                double checkY = y + h - 132 * u + 10 * u;
+                rAgCheck = new RectangleF((float)(x + pad - 6 * u), (float)(checkY - 8 * u), (float)(w - pad * 2 + 12 * u), (float)(csz + 16 * u));
                 using (GraphicsPath cbx = new GraphicsPath())
                 {
-                    Rounded(cbx, x + pad, cyy, csz, csz, 5 * u);
+                    Rounded(cbx, x + pad, checkY, csz, csz, 5 * u);
                     using (Pen pen = new Pen(agChecked ? Data.C("#9be29b") : Color.FromArgb(128, 255, 255, 255), (float)(1.6 * u)))
                         g.DrawPath(pen, cbx);
                 }
@@ -1492,9 +1492,9 @@ namespace BengYiBeng
                     {
                         pen.StartCap = LineCap.Round;
                         pen.EndCap = LineCap.Round;
-                        g.DrawLines(pen, new[] { new PointF((float)(x + pad + csz * 0.22), (float)(cyy + csz * 0.52)), new PointF((float)(x + pad + csz * 0.44), (float)(cyy + csz * 0.76)), new PointF((float)(x + pad + csz * 0.8), (float)(cyy + csz * 0.26)) });
+                        g.DrawLines(pen, new[] { new PointF((float)(x + pad + csz * 0.22), (float)(checkY + csz * 0.52)), new PointF((float)(x + pad + csz * 0.44), (float)(checkY + csz * 0.76)), new PointF((float)(x + pad + csz * 0.8), (float)(checkY + csz * 0.26)) });
                     }
-                FillText(g, "我已阅读并同意《用户协议》和《免责协议》", F(12.5 * u, false), Color.FromArgb(230, 228, 234, 255), x + pad + csz + 9 * u, cyy + csz / 2, sfLeft, false);
+                FillText(g, "我已阅读并同意《用户协议》和《免责协议》", F(12.5 * u, false), Color.FromArgb(230, 228, 234, 255), x + pad + csz + 9 * u, checkY + csz / 2, sfLeft, false);
                 double agree = 44 * u;
                 rAgAgree = new RectangleF((float)(x + pad), (float)(y + h - agree - 30 * u), (float)(w - pad * 2), (float)agree);
                 DrawButtonRect(g, rAgAgree, "同意并进入", agChecked);
@@ -1591,8 +1591,8 @@ namespace BengYiBeng
             }
             if (state == GameState.Splash)
             {
-                if (Hit(rSponBtn1, p)) { OverlayState = Overlay.Sponsor; return true; }
-                if (Hit(rSponBtn2, p)) { LeaveSplash(); return true; }
+                if (Hit(rSponsorButton, p)) { OverlayState = Overlay.Sponsor; return true; }
+                if (Hit(rNoSponsorButton, p)) { LeaveSplash(); return true; }
                 if (Hit(rSkip, p) || splashT > 1) LeaveSplash();
                 return true;
             }
@@ -1681,10 +1681,10 @@ namespace BengYiBeng
             for (int i = 0; i < lines.Count && i < 3; i++)
                 FillText(g, lines[i], F(11 * u, false), Color.FromArgb(140, 196, 208, 240), W / 2, fy + i * 16 * u, sfCenter, false);
             double btnH = 42 * u;
-            double gap2 = 10 * u;
-            double bw2 = (w - pad * 2 - gap2) / 2;
-            rAboutUA = new RectangleF((float)(x + pad), (float)(y + h - btnH - 16 * u), (float)bw2, (float)btnH);
-            rAboutClose = new RectangleF((float)(x + pad + bw2 + gap2), (float)rAboutUA.Y, (float)bw2, (float)btnH);
+            double gap = 10 * u;
+            double btnW = (w - pad * 2 - gap) / 2;
+            rAboutUA = new RectangleF((float)(x + pad), (float)(y + h - btnH - 16 * u), (float)btnW, (float)btnH);
+            rAboutClose = new RectangleF((float)(x + pad + btnW + gap), (float)rAboutUA.Y, (float)btnW, (float)btnH);
             DrawButtonRect(g, rAboutUA, "用户协议", true);
             DrawButtonRect(g, rAboutClose, "关闭", true);
         }
@@ -1721,30 +1721,28 @@ namespace BengYiBeng
             double cardY = barY - btnH / 2 - 26 * u - cardH;
             double cardX = (W - cardW) / 2;
             double titleY = cardY - 44 * u;
-            double elephantY = titleY - 150 * u;
+            double logoY = titleY - 150 * u;
             double cx = W / 2;
-            double s = elephantY;
             double box = Math.Min(W * 0.17, 84 * u);
             double rb = box * 0.5, rc = box * 0.6;
-            bool drawn = elephantY > 96 * u;
-            if (drawn)
+            if (logoY > 96 * u)
             {
                 PointF[] L = {
-                    new PointF((float)(cx - box), (float)(s)), new PointF((float)(cx), (float)(s + rb)),
-                    new PointF((float)(cx), (float)(s + rb + rc)), new PointF((float)(cx - box), (float)(s + rc))
+                    new PointF((float)(cx - box), (float)(logoY)), new PointF((float)(cx), (float)(logoY + rb)),
+                    new PointF((float)(cx), (float)(logoY + rb + rc)), new PointF((float)(cx - box), (float)(logoY + rc))
                 };
                 PointF[] R = {
-                    new PointF((float)(cx + box), (float)(s)), new PointF((float)(cx), (float)(s + rb)),
-                    new PointF((float)(cx), (float)(s + rb + rc)), new PointF((float)(cx + box), (float)(s + rc))
+                    new PointF((float)(cx + box), (float)(logoY)), new PointF((float)(cx), (float)(logoY + rb)),
+                    new PointF((float)(cx), (float)(logoY + rb + rc)), new PointF((float)(cx + box), (float)(logoY + rc))
                 };
                 Polygon(g, Br(Data.C("#c86a28")), L);
                 Polygon(g, Br(Data.C("#e79a52")), R);
                 PointF[] Top = {
-                    new PointF((float)(cx), (float)(s - rb)), new PointF((float)(cx + box), (float)(s)),
-                    new PointF((float)(cx), (float)(s + rb)), new PointF((float)(cx - box), (float)(s))
+                    new PointF((float)(cx), (float)(logoY - rb)), new PointF((float)(cx + box), (float)(logoY)),
+                    new PointF((float)(cx), (float)(logoY + rb)), new PointF((float)(cx - box), (float)(logoY))
                 };
                 Polygon(g, Br(Data.C("#ffd98a")), Top);
-                DrawCharacter(g, cx, s, box * Cfg.CharHeight, 0, 0, 1);
+                DrawCharacter(g, cx, logoY, box * Cfg.CharHeight, 0, 0, 1);
             }
             FillText(g, "蹦一蹦", F(46 * u, true), Data.C("#fffdf5"), W / 2, titleY, sfCenter, true);
             using (GraphicsPath cp = new GraphicsPath())
@@ -1759,16 +1757,16 @@ namespace BengYiBeng
             List<string> descLines = Data.Wrap(g, AppInfo.SponsorSlogan, F(11.5 * u, false), cardW - 28 * u);
             FillText(g, descLines.Count > 0 ? descLines[0] : "", F(11.5 * u, false), Color.FromArgb(184, 210, 220, 250), W / 2, cardY + 78 * u, sfCenter, false);
             double fullW = Math.Min(W * .72, 300 * u);
-            rSponBtn1 = new RectangleF((float)((W - fullW) / 2), (float)(barY - btnH / 2), (float)fullW, (float)btnH);
-            DrawButtonRect(g, rSponBtn1, AppInfo.SponsorButton, true);
-            rSponBtn2 = new RectangleF((float)((W - fullW) / 2), (float)(slogY - btn2H / 2), (float)fullW, (float)btn2H);
+            rSponsorButton = new RectangleF((float)((W - fullW) / 2), (float)(barY - btnH / 2), (float)fullW, (float)btnH);
+            DrawButtonRect(g, rSponsorButton, AppInfo.SponsorButton, true);
+            rNoSponsorButton = new RectangleF((float)((W - fullW) / 2), (float)(slogY - btn2H / 2), (float)fullW, (float)btn2H);
             using (GraphicsPath b2 = new GraphicsPath())
             {
-                Rounded(b2, rSponBtn2.X, rSponBtn2.Y, rSponBtn2.Width, rSponBtn2.Height, btn2H / 2);
+                Rounded(b2, rNoSponsorButton.X, rNoSponsorButton.Y, rNoSponsorButton.Width, rNoSponsorButton.Height, btn2H / 2);
                 g.FillPath(Br(Color.FromArgb(26, 255, 255, 255)), b2);
                 using (Pen pen = new Pen(Color.FromArgb(51, 255, 255, 255), 1f)) g.DrawPath(pen, b2);
             }
-            FillText(g, AppInfo.NoSponsorButton, F(btn2H * 0.36, true), Color.FromArgb(217, 232, 238, 255), W / 2, rSponBtn2.Y + btn2H / 2, sfCenter, false);
+            FillText(g, AppInfo.NoSponsorButton, F(btn2H * 0.36, true), Color.FromArgb(217, 232, 238, 255), W / 2, rNoSponsorButton.Y + btn2H / 2, sfCenter, false);
             FillText(g, "制作人   ·   v1.1.0", F(12 * u, false), Color.FromArgb(199, 215, 224, 250), W / 2, footerY, sfCenter, false);
             double skipW = 82 * u;
             double skipH = 32 * u;
@@ -1872,7 +1870,7 @@ namespace BengYiBeng
 
         internal static class Settings
         {
-            private static readonly string Path = System.IO.Path.Combine(
+            private static readonly string FilePath = Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
                 "BengYiBeng", "settings.txt");
 
@@ -1881,8 +1879,8 @@ namespace BengYiBeng
                 value = null;
                 try
                 {
-                    if (!File.Exists(Path)) return false;
-                    string[] lines = File.ReadAllLines(Path, Encoding.UTF8);
+                    if (!File.Exists(FilePath)) return false;
+                    string[] lines = File.ReadAllLines(FilePath, Encoding.UTF8);
                     for (int i = 0; i < lines.Length; i++)
                     {
                         int eq = lines[i].IndexOf('=');
@@ -1899,7 +1897,7 @@ namespace BengYiBeng
                 try
                 {
                     List<string> arr = new List<string>();
-                    if (File.Exists(Path)) arr.AddRange(File.ReadAllLines(Path, Encoding.UTF8));
+                    if (File.Exists(FilePath)) arr.AddRange(File.ReadAllLines(FilePath, Encoding.UTF8));
                     bool found = false;
                     for (int i = 0; i < arr.Count; i++)
                     {
@@ -1912,8 +1910,8 @@ namespace BengYiBeng
                         }
                     }
                     if (!found) arr.Add(key + "=" + value);
-                    Directory.CreateDirectory(System.IO.Path.GetDirectoryName(Path));
-                    File.WriteAllLines(Path, arr.ToArray(), Encoding.UTF8);
+                    Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
+                    File.WriteAllLines(FilePath, arr.ToArray(), Encoding.UTF8);
                 }
                 catch (Exception) { }
             }

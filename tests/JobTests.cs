@@ -27,7 +27,7 @@ namespace BengYiBeng.Tests
                 T.Key(f, Keys.Space);
                 Assert.Equal(GameState.Ready, g.State);
             }
-            foreach (string button in new[] { "rSkip", "rSponBtn2" })
+            foreach (string button in new[] { "rSkip", "rNoSponsorButton" })
             {
                 Game g = new Game(480, 900);
                 T.Click(g, button);
@@ -46,14 +46,14 @@ namespace BengYiBeng.Tests
             using (GameForm f = new GameForm())
             {
                 Game g = T.GameOf(f);
-                T.Click(g, "rSponBtn1");
+                T.Click(g, "rSponsorButton");
                 Assert.Equal(Overlay.Sponsor, g.OverlayState);
                 T.Run(g, 0.2);
                 Assert.Equal(0, g.SplashT);
                 T.Click(g, "rSpClose");
                 Assert.Equal(Overlay.None, g.OverlayState);
                 Assert.Equal(GameState.Splash, g.State);
-                T.Click(g, "rSponBtn1");
+                T.Click(g, "rSponsorButton");
                 T.Key(f, Keys.Space);
                 Assert.Equal(Overlay.None, g.OverlayState);
             }
