@@ -134,7 +134,7 @@ namespace BengYiBeng
         public bool AgChecked { get { return agChecked; } }
         public double AgScroll { get { return agScroll; } }
         public double AgMaxScroll { get { return agMaxScroll; } }
-        private object dragFrom;        // 拖拽起点 PointF，null=未拖拽
+        private PointF? dragFrom;       // 拖拽起点 PointF，null=未拖拽
 
         public Game(double width, double height)
         {
@@ -240,8 +240,7 @@ namespace BengYiBeng
             var outT = new ThemeInfo
             {
                 Index = i0,
-                Name = f > 0.5 ? B.Name : A.Name,
-                Bg = new Color[4]
+                Name = f > 0.5 ? B.Name : A.Name
             };
             for (int t = 0; t < 4; t++) outT.Bg[t] = Data.Mix(A.Bg[t], B.Bg[t], f);
             outT.Glow = Data.Mix(A.Glow, B.Glow, f);
@@ -843,9 +842,7 @@ namespace BengYiBeng
         private void Polygon(Graphics g, Brush brush, PointF[] pts)
         {
             if (pts.Length < 3) return;
-            PointF[] tmp = new PointF[pts.Length];
-            Array.Copy(pts, tmp, pts.Length);
-            g.FillPolygon(brush, tmp);
+            g.FillPolygon(brush, pts);
         }
 
         // ---------- 材质：背景 ----------
@@ -928,8 +925,7 @@ namespace BengYiBeng
                     gp.AddEllipse((float)(geo.Cx - gr), (float)(geo.Cy - gr), (float)(gr * 2), (float)(gr * 2));
                     using (PathGradientBrush pgb = new PathGradientBrush(gp))
                     {
-                        pgb.CenterColor = Data.Hsl(b.Hue, 95, 78);
-                        pgb.CenterColor = Data.Alpha(pgb.CenterColor, 0.45);
+                        pgb.CenterColor = Data.Alpha(Data.Hsl(b.Hue, 95, 78), 0.45);
                         pgb.SurroundColors = new[] { Data.Alpha(Data.Hsl(b.Hue, 95, 78), 0) };
                         g.FillPath(pgb, gp);
                     }
@@ -1047,7 +1043,7 @@ namespace BengYiBeng
             double w = S * .185, top = S * .122, h = S * .66, head = S * .175;
             double headY = h + head * .92;
             Matrix save = g.Transform;
-            Matrix m = g.Transform.Clone();
+            Matrix m = g.Transform;
             m.Translate((float)x, (float)y);
             m.Translate(0, (float)(-S * .5));
             m.Rotate((float)(spin * 180.0 / Math.PI));
@@ -1215,7 +1211,7 @@ namespace BengYiBeng
                 }
             }
 
-            DrawTopBar(g, state != GameState.Ready && !(state == GameState.Splash));
+            DrawTopBar(g, state != GameState.Ready && state != GameState.Splash);
             DrawPowerBar(g);
             DrawBanner(g);
             if (state == GameState.Ready) DrawReady(g);
@@ -1475,8 +1471,7 @@ namespace BengYiBeng
                 }
             }
 
-            bool needCheck = !agreed;
-            if (needCheck)
+            if (!agreed)
             {
                 double csz = 16 * u;
                 double checkY = y + h - 132 * u + 10 * u;
@@ -1627,7 +1622,7 @@ namespace BengYiBeng
             if (dragFrom == null) return;
             if (OverlayState == Overlay.Agreement)
             {
-                PointF start = (PointF)dragFrom;
+                PointF start = dragFrom.Value;
                 double d = start.Y - p.Y;
                 agScroll = Data.Clamp(d, 0, agMaxScroll);
             }
